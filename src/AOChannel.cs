@@ -236,7 +236,7 @@ namespace QUAROVIK
             if (USB61902Import.UD_GPTC_Read(_devHandle.CardID, (UInt16)_channelID, out buf) < 0)
             {
                 JYLog.Print("GCTR Read Failed");
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "内部错误！");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "内部错误！");
             }
         }
         /// <summary>
@@ -322,14 +322,14 @@ namespace QUAROVIK
             if (ret < 0)
             {
                 JYLog.Print("UD_GPTC_Control IntENABLE 0 Error,Code={0}", ret);
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
             }
 
             ret = USB61902Import.UD_GPTC_Control(_devHandle.CardID, (UInt16)_channelID, 2, 1);
             if (ret < 0)
             {
                 JYLog.Print("UD_GPTC_Control IntENABLE 1 Error,Code={0}", ret);
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
             }
 
             // Only an internal gate is opened by software. An external gate is left to the signal
@@ -340,7 +340,7 @@ namespace QUAROVIK
                 if (ret < 0)
                 {
                     JYLog.Print("UD_GPTC_Control IntGate 1 Error,Code={0}", ret);
-                    throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                    throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
                 }
             }
 
@@ -405,7 +405,7 @@ namespace QUAROVIK
             // leaves the lines already released.
             var ret = USB61902Import.UD_GPTC_Control(_devHandle.CardID, (UInt16)_channelID, 2, 0);
             if (ret < 0)
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
 
             if (Counter.GateSource == CIGateSource.Internal && Mode == CIMode.Counter)
             {
@@ -413,7 +413,7 @@ namespace QUAROVIK
                 if (ret < 0)
                 {
                     JYLog.Print(JYLogLevel.ERROR, "UD_GPTC_Control IntGate 1 Error,Code={0}", ret);
-                    throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                    throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
                 }
             }
         }
@@ -539,7 +539,7 @@ namespace QUAROVIK
             }
 
             if (ret < 0)
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
 
             //配置计数方向
             if (this.Counter.Direction == CountDirection.Down || this.Counter.Direction == CountDirection.Up || this.Mode == CIMode.Measure)
@@ -550,7 +550,7 @@ namespace QUAROVIK
 
                 ret = USB61902Import.UD_GPTC_Control(_devHandle.CardID, (UInt16)_channelID, 1, dir);
                 if (ret < 0)
-                    throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                    throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
             }
         }
     }
@@ -837,14 +837,14 @@ namespace QUAROVIK
                 // Stop returns early while the started flag is still false, so on these failure
                 // paths it does not release the lines reserved by ConfigCO.
                 this.Stop();
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
             }
             ret = USB61902Import.UD_GPTC_Control(_devHandle.CardID, (UInt16)_channelID, 2, 1);
             if (ret < 0)
             {
                 JYLog.Print("UD_GPTC_Control IntENABLE 1 Error,Code={0}", ret);
                 this.Stop();
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
             }
 
             if (Gate.Source == COGateSource.Internal)
@@ -854,7 +854,7 @@ namespace QUAROVIK
                 {
                     JYLog.Print("UD_GPTC_Control IntGate 1 Error,Code={0}", ret);
                     this.Stop();
-                    throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                    throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
                 }
             }
 
@@ -925,7 +925,7 @@ namespace QUAROVIK
             // Stopping the counter comes after the lines are released. If this call fails, the
             // lines stay free.
             if (USB61902Import.UD_GPTC_Control(_devHandle.CardID, (UInt16)_channelID, 2, 0) < 0)
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
         }
               
         /// <summary>
@@ -1036,7 +1036,7 @@ namespace QUAROVIK
             // The DIO layout for both parts is written on every call, even when only parameters
             // change.
             if (USB61902Import.UD_DIO_1902_Config(_devHandle.CardID, _devHandle.wPart1Cfg, _devHandle.wPart2Cfg) < 0)
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
 
             UInt32 _highPulseTick = 0;
             UInt32 _lowPulseTick = 0;
@@ -1117,11 +1117,11 @@ namespace QUAROVIK
 
             // The COMode enum value is passed directly to the card as the mode number.
             if (USB61902Import.UD_GPTC_Setup_N(_devHandle.CardID, (UInt16)_channelID, (UInt16)_applicationType, ConfigFlags, ConfigFlags2, _initPulseDelayTick, _highInitPulseTick, _pulseCount) < 0)
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
 
             // After setup the direction control is always written as 0.
             if (USB61902Import.UD_GPTC_Control(_devHandle.CardID, (UInt16)_channelID, 1, 0) < 0)
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
         }
     }
 

@@ -45,6 +45,12 @@ namespace QUAROVIK
         Falling = 1
     }
 
+    public enum AIAnalogTriggerSource
+    {
+        CH0 = 0, CH1 = 1, CH2 = 2, CH3 = 3, CH4 = 4, CH5 = 5, CH6 = 6, CH7 = 7,
+        CH8 = 8, CH9 = 9, CH10 = 10, CH11 = 11, CH12 = 12, CH13 = 13, CH14 = 14, CH15 = 15
+    }
+
     public enum AIAnalogTriggerCondition
     {
         AboveLevel = 0,

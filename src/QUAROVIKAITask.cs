@@ -1505,7 +1505,7 @@ namespace QUAROVIK
                             }
 
                             //Num of sec record
-                            if (Record.Mode == RecordMode.FiniteSample && _recordedLength >= Record.Length)
+                            if (Record.Mode == RecordMode.Finite && _recordedLength >= Record.Length)
                             {
                                 JYLog.Print("Record 完成数据采集");
                                 TaskDone = true;
@@ -1520,7 +1520,7 @@ namespace QUAROVIK
             }//while end
 
             //有限长度结束后请如果还未调用Stop()，则调用一次
-            if (Record.Mode == RecordMode.FiniteSample)
+            if (Record.Mode == RecordMode.Finite)
             {
                 Action stopaction = new Action(Stop);
                 stopaction.BeginInvoke(null, null);
@@ -1531,7 +1531,7 @@ namespace QUAROVIK
             {
                 // After the loop, a finite record drains only what is still needed to reach the
                 // requested length.
-                if (Record.Mode == RecordMode.FiniteSample && _recordedLength < Record.Length && _localBuffer.NumOfElement > 0)
+                if (Record.Mode == RecordMode.Finite && _recordedLength < Record.Length && _localBuffer.NumOfElement > 0)
                 {
                     while (_recordedLength < Record.Length && _localBuffer.NumOfElement > 0)
                     {
@@ -1789,7 +1789,7 @@ namespace QUAROVIK
                     switch (Trigger.Type)
                     {
                         case AITriggerType.Analog:                      //模拟触发
-                            if (Trigger.Analog.Condition == AIAnalogTriggerCondition.EntersAboveLevel)
+                            if (Trigger.Analog.Condition == AIAnalogTriggerCondition.AboveLevel)
                             {
                                 trigger |= 64;
                             }
@@ -1804,7 +1804,7 @@ namespace QUAROVIK
                                 case AITriggerGate.HighActive:
                                     trigger |= 128;      //为数字触发
                                     trigger |= 0;
-                                    if (Trigger.Digital.Source != AIDigitalTriggerSource.ExtDigital)
+                                    if (Trigger.Digital.Source != AIDigitalTriggerSource.AITG)
                                     {
                                         JYLog.Print("Source must be configured as ExtDigital when GatedTrigger.");
                                         throw new JYDriverException(JYDriverExceptionPublic.ErrorParam, "当Gate使能时触发源必须是外部数字触发。");
@@ -1818,7 +1818,7 @@ namespace QUAROVIK
                                 case AITriggerGate.LowActive:
                                     trigger |= 128;      //为数字触发
                                     trigger |= 64;
-                                    if (Trigger.Digital.Source != AIDigitalTriggerSource.ExtDigital)
+                                    if (Trigger.Digital.Source != AIDigitalTriggerSource.AITG)
                                     {
                                         JYLog.Print("Source must be configured as ExtDigital when GatedTrigger.");
                                         throw new JYDriverException(JYDriverExceptionPublic.ErrorParam, "当Gate使能时触发源必须是外部数字触发。");

@@ -706,7 +706,7 @@ namespace QUAROVIK
                             // device reserved.
                             Stop();
                             JYLog.Print(JYLogLevel.ERROR, "Write Single AO Failed! Code={0}", err);
-                            throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "内部错误。");
+                            throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "内部错误。");
                         }
                     }
                 }
@@ -863,7 +863,7 @@ namespace QUAROVIK
             if (errorCode != 0)
             {
                 JYLog.Print(JYLogLevel.WARN, "UD_AO_AsyncCheck Failed! Error Code:{0}", errorCode);
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception");
             }
             // A previous asynchronous output still running is cleared before the new one is
             // started.
@@ -873,7 +873,7 @@ namespace QUAROVIK
                 if (errorCode < 0)
                 {
                     JYLog.Print(JYLogLevel.WARN, "UD_AO_AsyncClear Failed! Error Code:{0}", errorCode);
-                    throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception");
+                    throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception");
                 }
             }
             // The transfer size is per channel. The mode arguments switch to 1 only for a finite
@@ -895,7 +895,7 @@ namespace QUAROVIK
             else
             {
                 _devHandle.AOReserved = false;
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception");
             }
         }
 
@@ -940,7 +940,7 @@ namespace QUAROVIK
             if (errorCode < 0)
             {
                 JYLog.Print(JYLogLevel.ERROR, "UD_AO_AsyncClear Failed! Error Code:{0}", errorCode);
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception");
             }
             JYLog.Print(JYLogLevel.DEBUG, "UD_AO_AsyncClear OK...accessCnt = {0}", accessCnt);
 
@@ -1179,7 +1179,7 @@ namespace QUAROVIK
                         delaycount = (uint)(_devHandle.BoardClkRate * Trigger.Delay / 1000000); //延迟采集时间
                     }
 
-                    if (Trigger.Digital.Edge == EN_DI_EDGE.Falling)   //上升沿或下降沿触发
+                    if (Trigger.Digital.Edge == AODigitalTriggerEdge.Falling)   //上升沿或下降沿触发
                         trigmask |= 0x100;
                     else
                         trigmask |= 0x0;
@@ -1258,7 +1258,7 @@ namespace QUAROVIK
             }
 
             if (USB61902Import.UD_AO_AsyncDblBufferMode(_devHandle.CardID, _enableAODbfMode, _enableAORetrigger) < 0)
-                throw new JYDriverException(JYDriverExceptionPublic.adlinkErr, "Inner Exception!");
+                throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
             // Sized for every channel, interleaved.
             _AOWriteBuffer = new short[_AODoubleBuffSize * Channels.Count];
         }
