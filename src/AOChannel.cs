@@ -190,8 +190,8 @@ namespace QUAROVIK
             // that object are what stop two tasks on one board from using the same pins.
             if ((this._devHandle = QUAROVIKDevice.GetInstance((UInt16)boardNum)) == null)
                 throw new JYDriverException(JYDriverExceptionPublic.InitializeFailed, "初始化失败，请检查board number或硬件连接！");
-            if ((this._channelID != 0 && this._channelID != 2))
-                throw new JYDriverException(JYDriverExceptionPublic.CountChanlIdError, "计数器：" + _channelID + ",不支持CI操作！");
+            if ((chnId != 0 && chnId != 2))
+                throw new JYDriverException(JYDriverExceptionPublic.CountChanlIdError, "计数器：" + chnId + ",不支持CI操作！");
 
             // Only channels 0 and 2 can be configured; ConfigCI rejects 1 and 3.
             this._channelID = chnId;

@@ -525,7 +525,11 @@ int16_t UD_AI_AsyncDblBufferHalfReady(uint16_t card, uint8_t *ready, uint8_t *st
 int16_t UD_AI_AsyncDblBufferTransfer(uint16_t card, int16_t *dst)
 {
     ENTER(card);
-    if (!ai.running || !ai.dbf || !ai_half_ready(now_ticks()))
+    if (!ai.dbf)
+        LEAVE(ERR_STATE);
+    if (!ai.running)
+        LEAVE(OK); /* cleared since the half-ready call: nothing is written */
+    if (!ai_half_ready(now_ticks()))
         LEAVE(ERR_STATE);
     uint64_t half = ai.count / 2;
     ai_fill(dst, ai.halves * half, half);
