@@ -547,8 +547,11 @@ int16_t UD_AI_AsyncReTrigNextReady(uint16_t card, uint8_t *ready, uint8_t *stop,
         *count = (uint32_t)(ai.halves * (ai.count / 2));
         LEAVE(OK);
     }
-    if (!ai.retrig)
-        LEAVE(ERR_STATE);
+    if (!ai.retrig) {
+        *ready = *stop = 0; /* not a retriggered acquisition: nothing is ready */
+        *count = 0;
+        LEAVE(OK);
+    }
     int done = ai.running ? ai_blocks_done(t) : ai.answered_blocks;
     *ready = done > ai.answered_blocks;
     *stop = done == ai.blocks;

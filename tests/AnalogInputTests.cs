@@ -75,8 +75,8 @@ namespace QUAROVIK.Tests
                 Settle();
                 var raw = new short[1000, 2];
                 ai.ReadRawData(ref raw);
-                Assert.Equal((short)Math.Round(1.5 / 10 * 32768), raw[999, 0]);
-                Assert.Equal((short)Math.Round(-0.5 / 10 * 32768), raw[0, 1]);
+                Assert.Equal(Code(1.5), raw[999, 0]);
+                Assert.Equal(Code(-0.5), raw[0, 1]);
             }
             finally
             {
@@ -150,18 +150,29 @@ namespace QUAROVIK.Tests
             next.Stop();
         }
 
+        static QUAROVIKAITask StartRecord(RecordMode mode, string path)
+        {
+            var ai = Task(AIMode.Record);
+            ai.Record.FilePath = path;
+            ai.Record.Mode = mode;
+            ai.Record.Length = 1;
+            ai.Start();
+            return ai;
+        }
+
+        static short Code(double volts)
+        {
+            return (short)Math.Round(volts / 10 * 32768);
+        }
+
         [Fact]
-        public void FiniteRecordWritesOneSecondToTheFile()
+        public void RecordWritesTheCodesToTheFile()
         {
             var ao = Levels(1.5, -0.5);
             var path = Path.GetTempFileName();
             try
             {
-                var ai = Task(AIMode.Record);
-                ai.Record.FilePath = path;
-                ai.Record.Mode = RecordMode.Finite;
-                ai.Record.Length = 1;
-                ai.Start();
+                var ai = StartRecord(RecordMode.Finite, path);
                 var preview = new double[10, 2];
                 ai.GetRecordPreviewData(ref preview, 10, 5000);
                 AssertColumn(preview, 0, 1.5);
@@ -177,40 +188,20 @@ namespace QUAROVIK.Tests
                 Assert.True(done);
                 Assert.True(length >= 1);
                 ai.Stop();
-
                 var bytes = File.ReadAllBytes(path);
                 Assert.True(bytes.Length >= 1000 * 2 * 2);
-                Assert.Equal((short)Math.Round(1.5 / 10 * 32768), BitConverter.ToInt16(bytes, 0));
-                Assert.Equal((short)Math.Round(-0.5 / 10 * 32768), BitConverter.ToInt16(bytes, bytes.Length - 2));
-            }
-            finally
-            {
-                ao.Stop();
-                File.Delete(path);
-            }
-        }
+                Assert.Equal(Code(1.5), BitConverter.ToInt16(bytes, 0));
+                Assert.Equal(Code(-0.5), BitConverter.ToInt16(bytes, bytes.Length - 2));
 
-        [Fact]
-        public void InfiniteRecordWritesWhatWasAcquiredUntilStop()
-        {
-            var ao = Levels(1.5, -0.5);
-            var path = Path.GetTempFileName();
-            try
-            {
-                var ai = Task(AIMode.Record);
-                ai.Record.FilePath = path;
-                ai.Record.Mode = RecordMode.Infinite;
-                ai.Start();
-                Thread.Sleep(700);
+                ai = StartRecord(RecordMode.Infinite, path);
+                Thread.Sleep(1300);
                 ai.Stop();
-                double length;
-                bool done;
                 ai.GetRecordStatus(out length, out done);
                 Assert.True(done);
-                var bytes = File.ReadAllBytes(path);
-                Assert.True(bytes.Length >= 500 * 2 * 2, bytes.Length.ToString());
+                bytes = File.ReadAllBytes(path);
+                Assert.True(bytes.Length >= 1000 * 2 * 2, bytes.Length.ToString());
                 Assert.Equal(length, bytes.Length / 4 / ai.SampleRate, 3);
-                Assert.Equal((short)Math.Round(-0.5 / 10 * 32768), BitConverter.ToInt16(bytes, bytes.Length - 2));
+                Assert.Equal(Code(-0.5), BitConverter.ToInt16(bytes, bytes.Length - 2));
             }
             finally
             {

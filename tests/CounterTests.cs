@@ -24,6 +24,12 @@ namespace QUAROVIK.Tests
             return value;
         }
 
+        static void AssertMeasured(double period, double width, int precision = 9)
+        {
+            Assert.Equal(period, Measure(MeasureType.SinglePeriodMSR), precision);
+            Assert.Equal(width, Measure(MeasureType.SinglePulseWidthMSR), precision);
+        }
+
         [Fact]
         public void PulseOutputMeasuresAsSet()
         {
@@ -33,12 +39,11 @@ namespace QUAROVIK.Tests
             try
             {
                 Assert.Equal(JYDriverExceptionPublic.HardwareResourceReserved, Assert.Throws<JYDriverException>(() => co.Start()).ErrorCode);
-                Assert.Equal(0.001, Measure(MeasureType.SinglePeriodMSR), 9);
-                Assert.Equal(0.00025, Measure(MeasureType.SinglePulseWidthMSR), 9);
+                AssertMeasured(0.001, 0.00025);
 
                 co.Pulse.DutyCycleFrequency.Frequency = 2000;
                 co.ApplyParam();
-                Assert.Equal(0.0005, Measure(MeasureType.SinglePeriodMSR), 9);
+                AssertMeasured(0.0005, 0.000125);
                 Assert.Equal(0.000375, Measure(MeasureType.EdgeSeparationMSR), 9);
 
                 co.Pulse.Type = COPulseType.HighLowTime;
@@ -46,15 +51,13 @@ namespace QUAROVIK.Tests
                 co.Pulse.Time.Low = 0.0006;
                 co.ApplyParam();
                 // Times are converted to whole ticks, truncated.
-                Assert.Equal(0.0008, Measure(MeasureType.SinglePeriodMSR), 6);
-                Assert.Equal(0.0002, Measure(MeasureType.SinglePulseWidthMSR), 6);
+                AssertMeasured(0.0008, 0.0002, 6);
 
                 co.Pulse.Type = COPulseType.HighLowTick;
                 co.Pulse.Tick.High = 8000;
                 co.Pulse.Tick.Low = 32000;
                 co.ApplyParam();
-                Assert.Equal(0.0005, Measure(MeasureType.SinglePeriodMSR), 9);
-                Assert.Equal(0.0001, Measure(MeasureType.SinglePulseWidthMSR), 9);
+                AssertMeasured(0.0005, 0.0001);
             }
             finally
             {
