@@ -46,7 +46,7 @@ static int64_t now_ticks(void)
 /* ------------------------------------------------------------------ AO */
 
 typedef struct {
-    int used, gen;
+    int gen;                 /* 0 until the slot holds a waveform */
     int64_t start, chui;
     uint32_t count;          /* WriteCount: updates in the buffer */
     int nch, col[AO_CHANNELS];
@@ -89,7 +89,7 @@ static double ao_value(int ch, int64_t t)
         if (s->job < 0)
             return s->level;
         ao_job *j = &jobs[s->job];
-        return (j->used && j->gen == s->gen) ? job_value(j, j->col[ch], t) : 0.0;
+        return (j->gen == s->gen) ? job_value(j, j->col[ch], t) : 0.0;
     }
     return 0.0; /* before the first write, or older than what is kept */
 }
@@ -337,7 +337,7 @@ int16_t UD_AO_ContWriteMultiChannels(uint16_t card, uint16_t nch, const uint16_t
     for (int v = 0; v < NVER; v++)
         free(j->ver[v]);
     memset(j, 0, sizeof *j);
-    j->used = j->running = 1;
+    j->running = 1;
     j->gen = ++job_gen;
     j->start = t;
     j->chui = chui;

@@ -58,9 +58,7 @@ namespace QUAROVIK.Tests
         [Fact]
         public void FiniteOutputPlaysTheRampAndHoldsItsLastValue()
         {
-            var ramp = new double[1000];
-            for (int i = 0; i < ramp.Length; i++)
-                ramp[i] = -5 + i * 0.008;
+            var ramp = Ramp(-5, 0.008);
             var ao = Task(AOMode.Finite, 20000, 0);
             ao.SamplesToUpdate = ramp.Length;
             ao.WriteData(ramp);
@@ -135,9 +133,7 @@ namespace QUAROVIK.Tests
         [Fact]
         public void ContinuousWrappingRepeatsThePeriod()
         {
-            var period = new double[1000];
-            for (int i = 0; i < period.Length; i++)
-                period[i] = -2 + i * 0.004;
+            var period = Ramp(-2, 0.004);
             var ao = Task(AOMode.ContinuousWrapping, 10000, 0);
             ao.WriteData(period);
             ao.Start();
@@ -186,6 +182,14 @@ namespace QUAROVIK.Tests
             Assert.Equal(JYDriverExceptionPublic.AddChnIdError, Assert.Throws<JYDriverException>(() => ao.AddChannel(2, -10, 10)).ErrorCode);
             ao.AddChannel(0, -10, 10);
             Assert.Equal(JYDriverExceptionPublic.AddChnIdError, Assert.Throws<JYDriverException>(() => ao.RemoveChannel(1)).ErrorCode);
+        }
+
+        static double[] Ramp(double start, double step)
+        {
+            var ramp = new double[1000];
+            for (int i = 0; i < ramp.Length; i++)
+                ramp[i] = start + i * step;
+            return ramp;
         }
 
         static double[] Fill(double[] buf, double value)
