@@ -81,8 +81,8 @@ namespace QUAROVIK
 
         /// <summary>
         /// A null or empty array drops the whole channel. Otherwise only the first occurrence of
-        /// each listed line is removed, so a duplicated line stays once. Nothing happens if no
-        /// channel exists.
+        /// each listed line is removed, so a duplicated line stays once, and a channel left with no
+        /// line is dropped. Nothing happens if no channel exists.
         /// </summary>
         public void RemoveChannel(int[] lineNum)
         {
@@ -106,7 +106,10 @@ namespace QUAROVIK
                     if (lNum.Contains(l))
                         lNum.Remove(l);
                 }
-                Channels[index].LineNum = lNum.ToArray();
+                if (lNum.Count == 0)
+                    Channels.RemoveAt(index);
+                else
+                    Channels[index].LineNum = lNum.ToArray();
             }
         }
 
@@ -143,13 +146,15 @@ namespace QUAROVIK
                 }
 
                 ushort usLineState = 0;
-                // The return code of the read is not checked, so a failed read yields false for
-                // that line.
-                USB61902Import.UD_DI_ReadLine(_deviceHandle.CardID, port, line, out usLineState);
+                // A failed read releases the lines and raises an error instead of reporting false.
+                if (USB61902Import.UD_DI_ReadLine(_deviceHandle.CardID, port, line, out usLineState) < 0)
+                {
+                    UnReserveDI();
+                    throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
+                }
                 buf[index++] = (usLineState == 1);
             }
 
-            // If ReadLine throws, this release is skipped and the lines stay reserved.
             UnReserveDI();
         }
 
@@ -195,12 +200,14 @@ namespace QUAROVIK
                 _deviceHandle.wPart1Cfg = 2;
             }
 
-            // A negative result releases the lines, but no exception is raised, so the read still
-            // goes ahead.
+            // A negative result releases the lines and raises an error, so no read follows.
             int errCode = USB61902Import.UD_DIO_1902_Config(_deviceHandle.CardID, _deviceHandle.wPart1Cfg, _deviceHandle.wPart2Cfg);
             //当sts<0，自动释放相应的DI硬件缓冲区。
             if (errCode < 0)
+            {
                 UnReserveDI();
+                throw new JYDriverException(JYDriverExceptionPublic.DIOConfigError, "Inner Exception");
+            }
         }
 
         /// <summary>

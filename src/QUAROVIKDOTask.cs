@@ -135,9 +135,12 @@ namespace QUAROVIK
 
                 int errCode = USB61902Import.UD_DO_WriteLine(_deviceHandle.CardID, port, line, lineState);
 
-                // A throw here skips UnReserveDO, which leaves the lines reserved.
+                // The lines are released before the throw, so a failed write leaves none reserved.
                 if (errCode < 0)
+                {
+                    UnReserveDO();
                     throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
+                }
             }
             UnReserveDO();
         }
@@ -177,12 +180,14 @@ namespace QUAROVIK
             else if (chn.LineNum.Contains(3))
                 _deviceHandle.wPart2Cfg = 16;
 
-            // A negative result releases the lines, but the write still goes ahead without raising
-            // an error.
+            // A negative result releases the lines and raises an error, so no write follows.
             int errCode = USB61902Import.UD_DIO_1902_Config(_deviceHandle.CardID, _deviceHandle.wPart1Cfg, _deviceHandle.wPart2Cfg);
             //当sts<0，自动释放相应的DO硬件缓冲区。
             if (errCode < 0)
+            {
                 UnReserveDO();
+                throw new JYDriverException(JYDriverExceptionPublic.DIOConfigError, "Inner Exception");
+            }
         }
 
         /// <summary>

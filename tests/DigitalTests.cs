@@ -75,7 +75,7 @@ namespace QUAROVIK.Tests
         }
 
         [Fact]
-        public void DiRefusesLinesAboveSevenAndReleasesLinesAfterAShortBuffer()
+        public void DiRefusesLinesAboveSevenShortBuffersAndAnEmptiedChannel()
         {
             var din = new QUAROVIKDITask(0);
             Assert.Equal(JYDriverExceptionPublic.LineNumError, Assert.Throws<JYDriverException>(() => din.AddChannel(new[] { 8 })).ErrorCode);
@@ -84,6 +84,13 @@ namespace QUAROVIK.Tests
             Assert.Equal(JYDriverExceptionPublic.DIBitLenError, Assert.Throws<JYDriverException>(() => din.ReadSinglePoint(ref shortBuffer)).ErrorCode);
             var read = new bool[8];
             din.ReadSinglePoint(ref read);
+
+            // Removing every line one by one leaves no channel to read.
+            din.RemoveChannel(null);
+            din.AddChannel(new[] { 2, 6 });
+            din.RemoveChannel(new[] { 2 });
+            din.RemoveChannel(new[] { 6 });
+            Assert.Equal(JYDriverExceptionPublic.IncorrectCallOrder, Assert.Throws<JYDriverException>(() => din.ReadSinglePoint(ref read)).ErrorCode);
         }
 
         [Fact]
