@@ -312,7 +312,17 @@ namespace QUAROVIK
             if (_ciStarted)
                 return;
 
-            ConfigCI();
+            // ConfigCI marks the task started once it has reserved the lines, so a failure from
+            // there on goes through Stop, which releases them.
+            try
+            {
+                ConfigCI();
+            }
+            catch
+            {
+                Stop();
+                throw;
+            }
 
             Int32 ret;
 
@@ -322,6 +332,7 @@ namespace QUAROVIK
             if (ret < 0)
             {
                 JYLog.Print("UD_GPTC_Control IntENABLE 0 Error,Code={0}", ret);
+                Stop();
                 throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
             }
 
@@ -329,6 +340,7 @@ namespace QUAROVIK
             if (ret < 0)
             {
                 JYLog.Print("UD_GPTC_Control IntENABLE 1 Error,Code={0}", ret);
+                Stop();
                 throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
             }
 
@@ -340,12 +352,13 @@ namespace QUAROVIK
                 if (ret < 0)
                 {
                     JYLog.Print("UD_GPTC_Control IntGate 1 Error,Code={0}", ret);
+                    Stop();
                     throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
                 }
             }
 
-            // The started flag is set only after every hardware call has succeeded. If a call
-            // fails, a later Start runs the whole configuration again.
+            // The started flag stays set only when every hardware call has succeeded. If a call
+            // fails, Stop clears it and a later Start runs the whole configuration again.
             _ciStarted = true;
         }
         /// <summary>
@@ -409,10 +422,10 @@ namespace QUAROVIK
 
             if (Counter.GateSource == CIGateSource.Internal && Mode == CIMode.Counter)
             {
-                ret = USB61902Import.UD_GPTC_Control(_devHandle.CardID, (UInt16)_channelID, 0, 1);
+                ret = USB61902Import.UD_GPTC_Control(_devHandle.CardID, (UInt16)_channelID, 0, 0);
                 if (ret < 0)
                 {
-                    JYLog.Print(JYLogLevel.ERROR, "UD_GPTC_Control IntGate 1 Error,Code={0}", ret);
+                    JYLog.Print(JYLogLevel.ERROR, "UD_GPTC_Control IntGate 0 Error,Code={0}", ret);
                     throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
                 }
             }
@@ -463,6 +476,8 @@ namespace QUAROVIK
                         _devHandle.wPart2Cfg = 16;
                     break;
             }
+            // The lines are reserved: from here on Stop releases them.
+            _ciStarted = true;
 
             // A part config that is still zero gets a non-zero default before the whole DIO layout
             // is written to the card in one call.
@@ -825,17 +840,23 @@ namespace QUAROVIK
                 throw new JYDriverException(JYDriverExceptionPublic.HardwareResourceReserved, "硬件资源已被占用。");
             }
 
-            // ConfigCO with false reserves the lines before any hardware call. A failure inside it
-            // throws before the started flag is set.
-            ConfigCO(false);
+            // ConfigCO with false reserves the lines before any hardware call and then marks the
+            // task started, so a failure from there on goes through Stop, which releases them.
+            try
+            {
+                ConfigCO(false);
+            }
+            catch
+            {
+                this.Stop();
+                throw;
+            }
 
             Int32 ret;
             ret = USB61902Import.UD_GPTC_Control(_devHandle.CardID, (UInt16)_channelID, 2, 0);
             if (ret < 0)
             {
                 JYLog.Print("UD_GPTC_Control IntENABLE 0 Error,Code={0}", ret);
-                // Stop returns early while the started flag is still false, so on these failure
-                // paths it does not release the lines reserved by ConfigCO.
                 this.Stop();
                 throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
             }
@@ -894,11 +915,11 @@ namespace QUAROVIK
                         _devHandle.wPart1Cfg = 0;
                     }
                     break;
-                // Channels 1 and 3 use only one DO line each. They clear their whole part config
-                // to 0 when they stop.
+                // Channels 1 and 3 use only one DO line each. When they stop, their part config
+                // goes back to the value of channel 0 or 2 if that one still holds its lines, else 0.
                 case 1:
                     _devHandle.DOLineReserved[1] = false;
-                    _devHandle.wPart1Cfg = 0;
+                    _devHandle.wPart1Cfg = _devHandle.DOLineReserved[0] ? (UInt16)1 : (UInt16)0;
                     break;
                 case 2:
                     _devHandle.DILineReserved[4] = false;
@@ -918,7 +939,7 @@ namespace QUAROVIK
                     break;
                 case 3:
                     _devHandle.DOLineReserved[3] = false;
-                    _devHandle.wPart2Cfg = 0;
+                    _devHandle.wPart2Cfg = _devHandle.DOLineReserved[2] ? (UInt16)16 : (UInt16)0;
                     break;
             }
 
@@ -967,9 +988,9 @@ namespace QUAROVIK
                         break;
 
                     case 1:
-                        // Channel 1 needs part 1 in configuration 8. It is refused only when DI
+                        // Channel 1 needs part 1 in configuration 8. It is refused only when DO
                         // line 1 is reserved and that configuration is already in use.
-                        if (_devHandle.DILineReserved[1] && _devHandle.wPart1Cfg == 8)
+                        if (_devHandle.DOLineReserved[1] && _devHandle.wPart1Cfg == 8)
                             throw new JYDriverException(JYDriverExceptionPublic.HardwareResourceReserved, "GPIO的引脚已经被占用。");
 
                         _devHandle.DOLineReserved[1] = true;
@@ -1011,6 +1032,8 @@ namespace QUAROVIK
                     _devHandle.wPart1Cfg = 2;
                 if (_devHandle.wPart2Cfg == 0)
                     _devHandle.wPart2Cfg = 32;
+                // The lines are reserved: from here on Stop releases them.
+                _coStarted = true;
             }
 
             if (this.Clock.Source == COClockSource.Internal)

@@ -78,10 +78,17 @@ namespace QUAROVIK.Tests
             Assert.Equal(JYDriverExceptionPublic.ErrorParam, Assert.Throws<JYDriverException>(() => co.Start()).ErrorCode);
             co.Pulse.DutyCycleFrequency.DutyCycle = 1;
             Assert.Equal(JYDriverExceptionPublic.ErrorParam, Assert.Throws<JYDriverException>(() => co.Start()).ErrorCode);
-            // A refused Start keeps the line it reserved; a started and stopped task frees it.
+            // A refused Start releases the lines it reserved, so the next Start goes through.
             co.Pulse.DutyCycleFrequency.DutyCycle = 0.5;
             co.Start();
-            co.Stop();
+            try
+            {
+                Assert.Equal(JYDriverExceptionPublic.HardwareResourceReserved, Assert.Throws<JYDriverException>(() => PwmOnCounter1(0.5, 1000).Start()).ErrorCode);
+            }
+            finally
+            {
+                co.Stop();
+            }
         }
 
         [Fact]
