@@ -831,6 +831,7 @@ namespace QUAROVIK
             {
                 var tempBuffer = new short[_localBuffer.NumOfElement];
                 _localBuffer.Dequeue(ref tempBuffer, tempBuffer.Length);
+                _localBuffer.Dispose();
                 _localBuffer = new CircularBufferEx<short>(_bufLenInSamples * Channels.Count);
                 _localBuffer.Enqueue(tempBuffer);
                 tempBuffer = null;
@@ -910,8 +911,9 @@ namespace QUAROVIK
                 return;
             }
             // Sets the field directly, so waiters on _waitUntilDoneEvent are not signalled here.
-            // The worker loop sees it and exits.
+            // The worker loop sees it and exits; writers queued for buffer space are released.
             _taskDone = true; //关键点
+            ActivateWaitEvents();
             _aoStarted = false;
             _startedLock.UnMark();
             _devHandle.AOReserved = false;
@@ -953,7 +955,15 @@ namespace QUAROVIK
         ~QUAROVIKAOTask()
         {
             JYLog.Print("deconstructror calling...");
-            Stop();
+            // An exception thrown on the finalizer thread would end the process.
+            try
+            {
+                Stop();
+            }
+            catch (Exception ex)
+            {
+                JYLog.Print(JYLogLevel.ERROR, "Stop failed in the destructor: {0}", ex.Message);
+            }
             _devHandle = null;
         }
 
@@ -1107,20 +1117,24 @@ namespace QUAROVIK
         {
             //处理等待事件
             WaitEvent t;
-            for (var i = 0; i < EventQueue.Count; ++i)
+            // Writers enqueue under the same lock. Each waiter present at the start is visited once.
+            lock (EventQueue)
             {
-                t = EventQueue.Dequeue();
-                if (t.IsEnabled)
+                for (int i = 0, count = EventQueue.Count; i < count; ++i)
                 {
-                    // A finished task releases every waiter whatever its condition; unmet waiters
-                    // go back into the queue.
-                    if (TaskDone || t.ConditionHandler())//事件满足
+                    t = EventQueue.Dequeue();
+                    if (t.IsEnabled)
                     {
-                        t.Set(); //发送信号
-                    }
-                    else
-                    {
-                        EventQueue.Enqueue(t);
+                        // A finished task releases every waiter whatever its condition; unmet waiters
+                        // go back into the queue.
+                        if (TaskDone || t.ConditionHandler())//事件满足
+                        {
+                            t.Set(); //发送信号
+                        }
+                        else
+                        {
+                            EventQueue.Enqueue(t);
+                        }
                     }
                 }
             }
@@ -1190,14 +1204,13 @@ namespace QUAROVIK
                         _enableAORetrigger = true;
                     }
                 }
-                // Both continuous modes set the wrap flag; the interval uses the same microsecond
-                // scale as the trigger delay.
+                // Both continuous modes set the wrap flag; the interval is in seconds.
                 if (aoMode != AOMode.Finite && aoMode != AOMode.Single)
                 {
                     //环绕功能
                     trigmask |= 0x400;
                     //环绕间隔时间
-                    wrapintervalcount = (uint)(_devHandle.BoardClkRate * WrappingInterval / 1000000);
+                    wrapintervalcount = (uint)(_devHandle.BoardClkRate * WrappingInterval);
                     if (wrapintervalcount == 0)
                     {
                         // An interval that rounds to zero ticks falls back to one scan interval.
