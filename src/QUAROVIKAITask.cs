@@ -1172,7 +1172,7 @@ namespace QUAROVIK
                 JYLog.Print(JYLogLevel.ERROR, "缓冲区设置太小！");
                 throw new JYDriverException(JYDriverExceptionPublic.ErrorParam, "缓冲区设置太小。");
             }
-            else
+            else if (!_bufferLenSetByUser)
             {
                 _bufLenInSamples = (int)(SampleRate * 20);
             }
@@ -1208,6 +1208,9 @@ namespace QUAROVIK
             if (Err != 0)
             {
                 JYLog.Print(JYLogLevel.WARN, "UD_AI_AsyncCheck Failed! Error Code:{0}", Err);
+                Marshal.FreeHGlobal(_AIReadbuffer);
+                if (Mode == AIMode.Record)
+                    CloseRecordFile();
                 throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
             }
             else
@@ -1222,6 +1225,9 @@ namespace QUAROVIK
                     if (Err < 0)
                     {
                         JYLog.Print(JYLogLevel.WARN, "UD_AI_AsyncClear Failed! Error Code:{0}", Err);
+                        Marshal.FreeHGlobal(_AIReadbuffer);
+                        if (Mode == AIMode.Record)
+                            CloseRecordFile();
                         throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
                     }
                 }
@@ -1265,6 +1271,9 @@ namespace QUAROVIK
             {
                 JYLog.Print(JYLogLevel.ERROR, "WD_AI_ContReadMultiChannels Failed! Error Code={0}", Err);
                 _devHandle.AIReserved = false;
+                Marshal.FreeHGlobal(_AIReadbuffer);
+                if (Mode == AIMode.Record)
+                    CloseRecordFile();
                 throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
             }
         }
@@ -1322,6 +1331,10 @@ namespace QUAROVIK
                 JYLog.Print(JYLogLevel.DEBUG, "WriteDataFile Thread Exit OK...");
             }
 
+            // The acquire thread leaves its loop on _taskDone; it is joined before the transfer is
+            // cleared and its buffer freed.
+            if (_thdAcquireData.IsAlive)
+                _thdAcquireData.Join();
             JYLog.Print("Acquire Thread Exit OK...");
             #endregion
 
@@ -1330,8 +1343,8 @@ namespace QUAROVIK
                 return;
             }
             UInt32 Stopped;
-            // Stops the asynchronous transfer on the card; this happens only after the file thread
-            // has finished with the shared buffers.
+            // Stops the asynchronous transfer on the card; this happens only after the file and
+            // acquire threads have finished with the shared buffers.
             Int16 err = USB61902Import.UD_AI_AsyncClear(_devHandle.CardID, out Stopped);
 
             if (err < 0)
@@ -1378,7 +1391,18 @@ namespace QUAROVIK
             while (!TaskDone)
             {
                 int retSamples = 0;
-                if ((retSamples = FetchBuffer(ref retBuffer, out stopped)) > 0)
+                try
+                {
+                    retSamples = FetchBuffer(ref retBuffer, out stopped);
+                }
+                catch (Exception ex)
+                {
+                    // A failed driver call ends the task as a failed enqueue does below.
+                    _threadException.AppendThreadException(new JYDriverException("Inner Exception", ex));
+                    stopAction.BeginInvoke(null, null);
+                    TaskDone = true;
+                }
+                if (retSamples > 0)
                 {
                     try
                     {
@@ -1535,7 +1559,8 @@ namespace QUAROVIK
                 {
                     while (_recordedLength < Record.Length && _localBuffer.NumOfElement > 0)
                     {
-                        int numOfElements = _localBuffer.NumOfElement > (int)((Record.Length - _recordedLength) * _adjustedSampleRate * Channels.Count) ? (int)((Record.Length - _recordedLength) * _adjustedSampleRate * Channels.Count) : _localBuffer.NumOfElement;
+                        // A fraction of an element left counts as one, so each pass writes at least one.
+                        int numOfElements = _localBuffer.NumOfElement > (int)Math.Ceiling((Record.Length - _recordedLength) * _adjustedSampleRate * Channels.Count) ? (int)Math.Ceiling((Record.Length - _recordedLength) * _adjustedSampleRate * Channels.Count) : _localBuffer.NumOfElement;
                         numOfElements = Math.Min(numOfElements, dequeueBuffer.Length);
                         _localBuffer.Dequeue(ref dequeueBuffer, numOfElements);
                         Buffer.BlockCopy(dequeueBuffer, 0, buffer, 0, numOfElements * 2);
@@ -1602,24 +1627,27 @@ namespace QUAROVIK
         private void ActivateWaitEvents()
         {
             int i = 0;
-            // The count is read on each pass and entries that are not signalled are queued again,
-            // so each pass visits the entries present when it started once and an unmet wait stays
-            // queued.
-            for (; i < EventQueue.Count; i++)
+            // The acquire and file threads both call this, and readers enqueue, under the queue's
+            // lock. The count is read once and entries that are not signalled are queued again, so
+            // each entry present at the start is visited once and an unmet wait stays queued.
+            lock (EventQueue)
             {
-                WaitEvent waitEvent = EventQueue.Dequeue();              // 获取当前的waitEvent
-                if (waitEvent == null || !waitEvent.IsEnabled)                   // 如果waitEvent为null或者 不再监听状态,只是将其出队并不将其加入队列
+                for (int count = EventQueue.Count; i < count; i++)
                 {
-                    continue;
-                }
+                    WaitEvent waitEvent = EventQueue.Dequeue();              // 获取当前的waitEvent
+                    if (waitEvent == null || !waitEvent.IsEnabled)                   // 如果waitEvent为null或者 不再监听状态,只是将其出队并不将其加入队列
+                    {
+                        continue;
+                    }
 
-                if (TaskDone || waitEvent.ConditionHandler())            // 当AI Task结束或者waitEvent等到事件，将其出队后设为信号
-                {
-                    waitEvent.Set();
-                }
-                else
-                {
-                    EventQueue.Enqueue(waitEvent);             // 当AI Task未结束或者waitEvent未等到事件，将其重新加队列
+                    if (TaskDone || waitEvent.ConditionHandler())            // 当AI Task结束或者waitEvent等到事件，将其出队后设为信号
+                    {
+                        waitEvent.Set();
+                    }
+                    else
+                    {
+                        EventQueue.Enqueue(waitEvent);             // 当AI Task未结束或者waitEvent未等到事件，将其重新加队列
+                    }
                 }
             }
             
@@ -2283,7 +2311,14 @@ namespace QUAROVIK
                         {
                             uint requestSize = GetNearestOfMBlocksize((uint)SamplesToAcquire, _devHandle.AIDBFBlockSize);
                             Err = USB61902Import.UD_AI_AsyncBufferTransfer(_devHandle.CardID, _AIReadbuffer_alignment, (uint)_finiteRetriggerFetchSamples, requestSize * (uint)Channels.Count);
+                            if (Err != 0)
+                            {
+                                _threadException.AppendThreadException(new JYDriverException((int)Err, "Inner Exception"));
+                                throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
+                            }
                             _finiteRetriggerFetchSamples += (int)(requestSize * Channels.Count);
+                            // The card's stop flag ends the task once its last block has been fetched.
+                            stopped = (stop == 1 && validCount == _finiteRetriggerFetchSamples);
 
                             // Copies everything fetched so far, and the cumulative count is
                             // returned.

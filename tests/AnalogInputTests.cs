@@ -202,6 +202,24 @@ namespace QUAROVIK.Tests
                 Assert.True(bytes.Length >= 1000 * 2 * 2, bytes.Length.ToString());
                 Assert.Equal(length, bytes.Length / 4 / ai.SampleRate, 3);
                 Assert.Equal(Code(-0.5), BitConverter.ToInt16(bytes, bytes.Length - 2));
+
+                // Stopped while more than what is left is buffered, at a rate adjusted to 2999.96 Hz:
+                // the record is written up to its length and ends.
+                ai = Task(AIMode.Record);
+                ai.SampleRate = 3000;
+                ai.Record.FilePath = path;
+                ai.Record.Mode = RecordMode.Finite;
+                ai.Record.Length = 0.36;
+                ai.Start();
+                do
+                {
+                    Thread.Sleep(1);
+                    ai.GetRecordStatus(out length, out done);
+                } while (length < 0.3 && DateTime.Now < until.AddSeconds(10));
+                ai.Stop();
+                ai.GetRecordStatus(out length, out done);
+                Assert.True(done);
+                Assert.True(length >= 0.36, length.ToString());
             }
             finally
             {
@@ -244,6 +262,7 @@ namespace QUAROVIK.Tests
                     AssertColumn(block, 0, 0.75);
                 }
                 Assert.Equal(0, retriggered.AvailableSamples);
+                Assert.True(retriggered.WaitUntilDone(5000));
                 retriggered.Stop();
             }
             finally
@@ -266,6 +285,24 @@ namespace QUAROVIK.Tests
             finally
             {
                 first.Stop();
+            }
+
+            // A buffer length the caller sets is kept: under half a second is refused, and a
+            // small one overflows when it is not read.
+            var small = Task(AIMode.Continuous);
+            small.BufLenInSamples = 400;
+            Assert.Equal(JYDriverExceptionPublic.ErrorParam, Assert.Throws<JYDriverException>(() => small.Start()).ErrorCode);
+            small.BufLenInSamples = 600;
+            small.Start();
+            try
+            {
+                Thread.Sleep(1000);
+                var buf = new double[100, 2];
+                Assert.Equal(JYDriverExceptionPublic.BufferOverflow, Assert.Throws<JYDriverException>(() => small.ReadData(ref buf, 1000)).ErrorCode);
+            }
+            finally
+            {
+                small.Stop();
             }
 
             var fast = Task(AIMode.Continuous);
