@@ -1560,7 +1560,7 @@ namespace QUAROVIK
                     while (_recordedLength < Record.Length && _localBuffer.NumOfElement > 0)
                     {
                         // A fraction of an element left counts as one, so each pass writes at least one.
-                        int numOfElements = _localBuffer.NumOfElement > (int)Math.Ceiling((Record.Length - _recordedLength) * _adjustedSampleRate * Channels.Count) ? (int)Math.Ceiling((Record.Length - _recordedLength) * _adjustedSampleRate * Channels.Count) : _localBuffer.NumOfElement;
+                        int numOfElements = Math.Min(_localBuffer.NumOfElement, (int)Math.Ceiling((Record.Length - _recordedLength) * _adjustedSampleRate * Channels.Count));
                         numOfElements = Math.Min(numOfElements, dequeueBuffer.Length);
                         _localBuffer.Dequeue(ref dequeueBuffer, numOfElements);
                         Buffer.BlockCopy(dequeueBuffer, 0, buffer, 0, numOfElements * 2);
