@@ -1,12 +1,8 @@
-#region
-
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-
-#endregion
 
 namespace QUAROVIK
 {
@@ -234,7 +230,7 @@ namespace QUAROVIK
             if (chnId == -1)//添加所有通道
             {
                 Channels.Clear();
-                int chnCnt = (int)_devHandle.AOChannelCount;
+                int chnCnt = _devHandle.AOChannelCount;
                 for (var i = 0; i < chnCnt; i++)
                 {
                     var param = new AOChannel(i, rangeLow, rangeHigh);
@@ -243,7 +239,7 @@ namespace QUAROVIK
             }
             else
             {
-                if (chnId < 0 || chnId >= (int)_devHandle.AOChannelCount)
+                if (chnId < 0 || chnId >= _devHandle.AOChannelCount)
                 {
                     throw new JYDriverException(JYDriverExceptionPublic.AddChnIdError, "新添加的通道号小于0或者通道号超出索引范围,输入通道号应为大于0，且在伪差分模式时为（0-7），单端模式是（0-15）。");
                 }
@@ -334,7 +330,7 @@ namespace QUAROVIK
                     for (var ii = 0; ii < samplesToWrite; ii++)
                     {
                         //-10~10V ==> -32768 ~ 32767
-                        ((short*)(void*)tempBuffHandle + i)[ii * Channels.Count] = (short)(((uint)(((((double*)(void*)buf + i + (ii * Channels.Count))[0] + 10) / 20) * 65535) & 65535) ^ 32768);
+                        ((short*)tempBuffHandle + i)[ii * Channels.Count] = (short)(((uint)(((((double*)buf + i + (ii * Channels.Count))[0] + 10) / 20) * 65535) & 65535) ^ 32768);
 
                     }
                 }
@@ -533,21 +529,21 @@ namespace QUAROVIK
             {
                 case AOMode.Finite:
                     {
-                        var samplesTowrite = buf.GetLength(0);
+                        var samplesToWrite = buf.GetLength(0);
                         // Finite output is padded up to a whole number of hardware blocks by
                         // repeating the last sample of each channel, so the padding holds the
                         // final value. With a block of 512, 1000 samples become 1024.
-                        var blockSize = GetNearestOfMBlocksize((uint)samplesTowrite, _devHandle.AODBFBlockSize);
+                        var blockSize = GetNearestOfMBlocksize((uint)samplesToWrite, _devHandle.AODBFBlockSize);
                         adjustBuf = new short[blockSize, buf.GetLength(1)];
-                        for (var i = 0; i < samplesTowrite; i++)
+                        for (var i = 0; i < samplesToWrite; i++)
                         {
                             for (var j = 0; j < buf.GetLength(1); j++)
                                 adjustBuf[i, j] = buf[i, j];
                         }
-                        for (var i = samplesTowrite; i < blockSize; i++)
+                        for (var i = samplesToWrite; i < blockSize; i++)
                         {
                             for (var j = 0; j < buf.GetLength(1); j++)
-                                adjustBuf[i, j] = buf[samplesTowrite - 1, j];
+                                adjustBuf[i, j] = buf[samplesToWrite - 1, j];
                         }
                     }
                     goto case AOMode.Single;
@@ -558,20 +554,20 @@ namespace QUAROVIK
                     goto case AOMode.Single;
                 case AOMode.ContinuousWrapping:
                     {
-                        var wrapingtimts = 1;
-                        var samplesTowrite = buf.GetLength(0);
+                        var wrappingTimes = 1;
+                        var samplesToWrite = buf.GetLength(0);
                         // Repeats the user buffer until its length is a multiple of 512 and at
                         // least 20480 samples. A 1000-sample buffer needs 64 copies, giving 64000,
                         // because 1000 = 8 × 125 and only multiples of 64 reach a multiple of 512.
-                        while (samplesTowrite % 512 != 0 || samplesTowrite < 20480)
+                        while (samplesToWrite % _devHandle.AODBFBlockSize != 0 || samplesToWrite < _doublebufferSizeMin)
                         {
-                            ++wrapingtimts;
-                            samplesTowrite += buf.GetLength(0);
+                            ++wrappingTimes;
+                            samplesToWrite += buf.GetLength(0);
                         }
-                        if (wrapingtimts > 1)
+                        if (wrappingTimes > 1)
                         {
-                            adjustBuf = new short[buf.GetLength(0) * wrapingtimts, buf.GetLength(1)];
-                            for (var n = 0; n < wrapingtimts; n++)
+                            adjustBuf = new short[buf.GetLength(0) * wrappingTimes, buf.GetLength(1)];
+                            for (var n = 0; n < wrappingTimes; n++)
                             {
                                 for (var i = 0; i < buf.GetLength(0); i++)
                                 {
@@ -633,7 +629,7 @@ namespace QUAROVIK
                             if (wEvent.EnqueueWait(EventQueue, timeout) == false)//等在空闲队列中
                             {
                                 isTimeout = true;
-                            };
+                            }
                             var avaliableLenInSamples = AvaliableLenInSamples;
                             if (adjustBuf != null)
                                 if (avaliableLenInSamples < adjustBuf.Length / Channels.Count || TaskDone)
@@ -674,12 +670,12 @@ namespace QUAROVIK
         public void WriteRawData(short[] buf, int timeout = -1)
         {
             _threadException.ReportThreadExceptions();
-            short[,] temp2 = new short[buf.Length/Channels.Count, Channels.Count];
+            short[,] rawBuf = new short[buf.Length/Channels.Count, Channels.Count];
 
             // Copies raw bytes, two per short. buf.Length has to be a multiple of Channels.Count
-            // for the copy to fit temp2.
-            Buffer.BlockCopy(buf, 0, temp2, 0, buf.Length*2);
-            WriteRawData(temp2, timeout);
+            // for the copy to fit rawBuf.
+            Buffer.BlockCopy(buf, 0, rawBuf, 0, buf.Length*2);
+            WriteRawData(rawBuf, timeout);
         }
 
         /// <summary>
@@ -729,8 +725,7 @@ namespace QUAROVIK
                 // Channels[0].
                 if (Mode == AOMode.Single && Channels.Count == 1)
                 {
-                    var array = new[] { buf };
-                    WriteSinglePoint(array);
+                    WriteSinglePoint(new[] { buf });
                 }
                 else
                 {
@@ -857,10 +852,10 @@ namespace QUAROVIK
             _devHandle.AOReserved = true;
 
             int errorCode;
-            byte zeroMeansIdle;
+            byte stopped;
             uint accessCnt;
             //如果AO驱动未停止，则先清除AO驱动
-            errorCode = USB61902Import.UD_AO_AsyncCheck(_devHandle.CardID, out zeroMeansIdle, out accessCnt);
+            errorCode = USB61902Import.UD_AO_AsyncCheck(_devHandle.CardID, out stopped, out accessCnt);
             if (errorCode != 0)
             {
                 JYLog.Print(JYLogLevel.WARN, "UD_AO_AsyncCheck Failed! Error Code:{0}", errorCode);
@@ -868,7 +863,7 @@ namespace QUAROVIK
             }
             // A previous asynchronous output still running is cleared before the new one is
             // started.
-            if (zeroMeansIdle != 1)
+            if (stopped != 1)
             {
                 errorCode = USB61902Import.UD_AO_AsyncClear(_devHandle.CardID, out accessCnt, 0);
                 if (errorCode < 0)
@@ -1084,7 +1079,7 @@ namespace QUAROVIK
                     {
                         if ((errorCode = USB61902Import.UD_AO_AsyncDblBufferTransfer(_devHandle.CardID, 1, aobuffer)) < 0)
                         {
-                            _threadException.AppendThreadException(new JYDriverException("Inner Exception", new JYDriverException((int)errorCode)));
+                            _threadException.AppendThreadException(new JYDriverException("Inner Exception", new JYDriverException(errorCode)));
                             return errorCode;
                         }
                     }
@@ -1097,7 +1092,7 @@ namespace QUAROVIK
                     {
                         if ((errorCode = USB61902Import.UD_AO_AsyncDblBufferTransfer(_devHandle.CardID, 0, aobuffer)) < 0)
                         {
-                            _threadException.AppendThreadException(new JYDriverException("Inner Exception", new JYDriverException((int)errorCode)));
+                            _threadException.AppendThreadException(new JYDriverException("Inner Exception", new JYDriverException(errorCode)));
                             return errorCode;
                         }
                     }
@@ -1214,7 +1209,7 @@ namespace QUAROVIK
                     if (wrapintervalcount == 0)
                     {
                         // An interval that rounds to zero ticks falls back to one scan interval.
-                        wrapintervalcount = _AOScanInterval; ;
+                        wrapintervalcount = _AOScanInterval;
                     }
                 }
             }
@@ -1283,16 +1278,16 @@ namespace QUAROVIK
             if (blockSize <= 0)
                 return requestSize;
 
-            var wrinten = requestSize;  //每个通道希望采集的采样点数
+            var roundedSize = requestSize;  //每个通道希望采集的采样点数
             while (true)
             {
                 // Rounds up to the next multiple. 1000 with a block of 512 gives 1024, and an
                 // exact multiple is returned as is.
-                if (wrinten % blockSize == 0)
+                if (roundedSize % blockSize == 0)
                     break;
-                wrinten++;
+                roundedSize++;
             }
-            return wrinten;
+            return roundedSize;
         }
 
         //获取通道号列表
@@ -1337,9 +1332,9 @@ namespace QUAROVIK
         private bool GetFiniteAOState()
         {
             short ret;
-            byte zeroMeansIdle;
+            byte stopped;
             uint accessCnt;
-            ret = USB61902Import.UD_AO_AsyncCheck(_devHandle.CardID, out zeroMeansIdle, out accessCnt);
+            ret = USB61902Import.UD_AO_AsyncCheck(_devHandle.CardID, out stopped, out accessCnt);
             if (ret != 0)
             {
                 _threadException.AppendThreadException(new JYDriverException(ret, "Inner Exception"));
@@ -1352,7 +1347,7 @@ namespace QUAROVIK
                 return false;
             }
             // Nonzero means the device has finished its output.
-            return zeroMeansIdle != 0;
+            return stopped != 0;
         }
     }
 }
