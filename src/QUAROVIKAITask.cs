@@ -1238,7 +1238,7 @@ namespace QUAROVIK
             _devHandle.AIReserved = true;                      //设置AI占用标志
 
             UInt32 readBlockSize;
-            readBlockSize = (uint)_AIDoubleBuffSize * (uint)Channels.Count;
+            readBlockSize = _AIDoubleBuffSize * (uint)Channels.Count;
             if (_enableRetrigger)
             {
                 if (Trigger.ReTriggerCount > 0)
@@ -1249,7 +1249,7 @@ namespace QUAROVIK
                 }
             }
             Err = USB61902Import.UD_AI_ContReadMultiChannels(_devHandle.CardID, (ushort)Channels.Count, GetChannelArray(), GetRangeArray(),
-                _AIReadbuffer_alignment, readBlockSize, 0, (ushort)2);
+                _AIReadbuffer_alignment, readBlockSize, 0, 2);
             if (Err == 0)
             {
                 JYLog.Print(JYLogLevel.DEBUG, "AI Started OK!");
@@ -1342,10 +1342,10 @@ namespace QUAROVIK
             {
                 return;
             }
-            UInt32 Stopped;
+            UInt32 accessCnt;
             // Stops the asynchronous transfer on the card; this happens only after the file and
             // acquire threads have finished with the shared buffers.
-            Int16 err = USB61902Import.UD_AI_AsyncClear(_devHandle.CardID, out Stopped);
+            Int16 err = USB61902Import.UD_AI_AsyncClear(_devHandle.CardID, out accessCnt);
 
             if (err < 0)
             {
@@ -1661,7 +1661,7 @@ namespace QUAROVIK
             // FileMode.Create replaces any existing file at the record path.
             _fs = new FileStream(Record.FilePath, FileMode.Create);
             _wt = new BinaryWriter(_fs);
-            return (int)JYErrorCode.NoError;
+            return JYErrorCode.NoError;
         }
         /// <summary>
         /// 往文件中写入数据
@@ -1679,7 +1679,7 @@ namespace QUAROVIK
 
             _wt.Write(data, index, count);
 
-            return (int)JYErrorCode.NoError;
+            return JYErrorCode.NoError;
         }
         /// <summary>
         /// 文件结束处理
@@ -1689,7 +1689,7 @@ namespace QUAROVIK
         {
             _wt.Close();
             _fs.Close();
-            return (int)JYErrorCode.NoError;
+            return JYErrorCode.NoError;
         }
         /// <summary>
         /// 获取相应的幅值范函数参数：量程码数组，量程上限数组，量程下限数组，载入的通道数目
@@ -1703,7 +1703,7 @@ namespace QUAROVIK
             // range that covers both limits is chosen.
             if (rangeLow >= rangeHigh || rangeLow < -10 || rangeHigh > 10)
             {
-                return (int)JYErrorCode.ErrorParam;
+                return JYErrorCode.ErrorParam;
             }
 
             if (rangeLow >= -0.2 && rangeHigh <= 0.2)
@@ -1751,10 +1751,10 @@ namespace QUAROVIK
         private void AIConfig()
         {
             Int16 err = 0;
-            UInt32 sampRate = 0, triggerDelayCounts = 0, reTriggerCount = 0;
+            UInt32 scanInterval = 0, triggerDelayCounts = 0, reTriggerCount = 0;
             UInt16 config = 0, trigger = 0;
             UInt32 counterInterval = 0;
-            uint adrange = 0;
+            uint triggerLevel = 0;
 
             _enableRetrigger = false;
             if (Mode != AIMode.Single)
@@ -1784,23 +1784,23 @@ namespace QUAROVIK
                 }
 
                 //启动AD接口时，设定定时计数器0和计数器1的对应分频系数，计算公式为：计数器分频比 = 曼切斯特时钟频率 / 采样频率（样点间隔）
-                sampRate = (uint)(_devHandle.BoardClkRate / SampleRate);
+                scanInterval = (uint)(_devHandle.BoardClkRate / SampleRate);
                 if (Advanced.SamplingInterval <= 0)
                 {
-                    counterInterval = sampRate / (uint)Channels.Count;
+                    counterInterval = scanInterval / (uint)Channels.Count;
                 }
                 else
                 {
                     counterInterval = (UInt32)(_devHandle.BoardClkRate * Advanced.SamplingInterval / 1000000);
                     // The channel interval must fit within one scan period and be at least 320
                     // clock counts.
-                    if (counterInterval > sampRate / Channels.Count || counterInterval < 320)
+                    if (counterInterval > scanInterval / Channels.Count || counterInterval < 320)
                     {
-                        throw new JYDriverException(JYDriverExceptionPublic.ErrorParam, @"采样间隔必须在 4us and {0}us之间", (uint)((sampRate / Channels.Count) / _devHandle.BoardClkRate * 1000000));
+                        throw new JYDriverException(JYDriverExceptionPublic.ErrorParam, @"采样间隔必须在 4us and {0}us之间", (uint)((scanInterval / Channels.Count) / _devHandle.BoardClkRate * 1000000));
                     }
                 }
 
-                if ((err = USB61902Import.UD_AI_1902_CounterInterval(_devHandle.CardID, sampRate, counterInterval)) != 0)
+                if ((err = USB61902Import.UD_AI_1902_CounterInterval(_devHandle.CardID, scanInterval, counterInterval)) != 0)
                 {
                     throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
                 }          
@@ -1884,7 +1884,7 @@ namespace QUAROVIK
                     {
                         // Only an ungated trigger uses a delay; the delay is converted from
                         // microseconds to clock counts.
-                        if ((Math.Abs((long)Trigger.Delay) == 0))
+                        if (Trigger.Delay == 0)
                         {
                             trigger |= 0; //立即触发
                         }
@@ -1954,84 +1954,84 @@ namespace QUAROVIK
                                 // over the channel's full span, e.g. 0.5 V on a 20 V span gives
                                 // 65536 * 0.025 = 1638. The source channel must be among the added
                                 // channels, or FindIndex returns -1.
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
 
                                 break;
                             case AIAnalogTriggerSource.CH1:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 1; });
                                 trigger |= 33;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
 
                                 break;
                             case AIAnalogTriggerSource.CH2:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 2; });
                                 trigger |= 34;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH3:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 3; });
                                 trigger |= 35;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH4:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 4; });
                                 trigger |= 36;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH5:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 5; });
                                 trigger |= 37;                               
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH6:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 6; });
                                 trigger |= 38;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH7:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 7; });
                                 trigger |= 39;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH8:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 8; });
                                 trigger |= 40;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH9:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 9; });
                                 trigger |= 41;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH10:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 10; });
                                 trigger |= 42;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH11:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 11; });
                                 trigger |= 43;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH12:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 12; });
                                 trigger |= 44;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH13:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 13; });
                                 trigger |= 45;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH14:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 14; });
                                 trigger |= 46;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             case AIAnalogTriggerSource.CH15:
                                 index = Channels.FindIndex((t) => { return t.ChannelID == 15; });
                                 trigger |= 47;
-                                adrange = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
+                                triggerLevel = (uint)(65536 * (Trigger.Analog.Level / FullRange(GetVendorRange(Channels[index].RangeLow, Channels[index].RangeHigh))));
                                 break;
                             default:
                                 throw new ArgumentOutOfRangeException();
@@ -2059,7 +2059,7 @@ namespace QUAROVIK
                     throw new ArgumentOutOfRangeException();
             }
 
-            if ((err = USB61902Import.UD_AI_1902_Config(_devHandle.CardID, config, trigger, adrange, reTriggerCount, triggerDelayCounts)) < 0)
+            if ((err = USB61902Import.UD_AI_1902_Config(_devHandle.CardID, config, trigger, triggerLevel, reTriggerCount, triggerDelayCounts)) < 0)
             {
                 throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
             }
@@ -2127,11 +2127,8 @@ namespace QUAROVIK
         private unsafe void ScaleRawData(IntPtr rawData, IntPtr scaledData, int samples)
         {
             Int16 err = 0;
-            int numOfScans = 0;
-            int numOfChannels = 0;
-
-            numOfScans = samples;
-            numOfChannels = Channels.Count;
+            int numOfScans = samples;
+            int numOfChannels = Channels.Count;
             double voltage = 0;
             UInt16[] range = GetRangeArray();
             for (int j = 0; j < numOfChannels; j++)
@@ -2147,7 +2144,7 @@ namespace QUAROVIK
                         throw new JYDriverException(JYDriverExceptionPublic.InterError, " API调用异常（内部错误（{0}））", err);
                     }
 
-                    *(double*)((Int64*)scaledData + i * numOfChannels + j) = (double)voltage;
+                    *(double*)((Int64*)scaledData + i * numOfChannels + j) = voltage;
                 }
             }
         }
@@ -2231,7 +2228,7 @@ namespace QUAROVIK
                             Err = USB61902Import.UD_AI_AsyncDblBufferTransfer(_devHandle.CardID, _AIReadbuffer_alignment);
                             if (Err != 0)
                             {
-                                _threadException.AppendThreadException(new JYDriverException((int)Err, "Inner Exception"));
+                                _threadException.AppendThreadException(new JYDriverException(Err, "Inner Exception"));
                                 throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
                             }
 
@@ -2246,7 +2243,7 @@ namespace QUAROVIK
                             Err = USB61902Import.UD_AI_AsyncClear(_devHandle.CardID, out retrigTotalCount);
                             if (Err != 0)
                             {
-                                _threadException.AppendThreadException(new JYDriverException((int)Err, "Inner Exception"));
+                                _threadException.AppendThreadException(new JYDriverException(Err, "Inner Exception"));
                                 throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
                             }
                         }
@@ -2260,7 +2257,7 @@ namespace QUAROVIK
                     }
                     else
                     {
-                        _threadException.AppendThreadException(new JYDriverException((int)Err, "Inner Exception"));
+                        _threadException.AppendThreadException(new JYDriverException(Err, "Inner Exception"));
                         JYLog.Print("UD_AI_AsyncReTrigNextReady Error, code = {0}", Err);
                         throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
                     }
@@ -2271,7 +2268,7 @@ namespace QUAROVIK
                     if ((Err = USB61902Import.UD_AI_AsyncDblBufferHalfReady(_devHandle.CardID, out readyFlag, out stopFlag)) < 0)
                     {
                         JYLog.Print("D2K_AI_AsyncDblBufferHalfReady failed! Error code={0}", Err);
-                        _threadException.AppendThreadException(new JYDriverException((int)Err, "Inner Exception"));
+                        _threadException.AppendThreadException(new JYDriverException(Err, "Inner Exception"));
                         return 0;
                     }
 
@@ -2285,7 +2282,7 @@ namespace QUAROVIK
                         if (Err != 0)
                         {
                             JYLog.Print("D2K_AI_AsyncDblBufferHalfReady failed! Error code={0}", Err);
-                            _threadException.AppendThreadException(new JYDriverException((int)Err, "Inner Exception"));
+                            _threadException.AppendThreadException(new JYDriverException(Err, "Inner Exception"));
                             throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
                         }
 
@@ -2313,7 +2310,7 @@ namespace QUAROVIK
                             Err = USB61902Import.UD_AI_AsyncBufferTransfer(_devHandle.CardID, _AIReadbuffer_alignment, (uint)_finiteRetriggerFetchSamples, requestSize * (uint)Channels.Count);
                             if (Err != 0)
                             {
-                                _threadException.AppendThreadException(new JYDriverException((int)Err, "Inner Exception"));
+                                _threadException.AppendThreadException(new JYDriverException(Err, "Inner Exception"));
                                 throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
                             }
                             _finiteRetriggerFetchSamples += (int)(requestSize * Channels.Count);
@@ -2333,7 +2330,7 @@ namespace QUAROVIK
                             Err = USB61902Import.UD_AI_AsyncClear(_devHandle.CardID, out retrigTotalCount);
                             if (Err != 0)
                             {
-                                _threadException.AppendThreadException(new JYDriverException((int)Err, "Inner Exception"));
+                                _threadException.AppendThreadException(new JYDriverException(Err, "Inner Exception"));
                                 throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
                             }
                         }
@@ -2342,7 +2339,7 @@ namespace QUAROVIK
                     else
                     {
                         JYLog.Print("UD_AI_AsyncReTrigNextReady Error, code = {0}", Err);
-                        _threadException.AppendThreadException(new JYDriverException((int)Err, "Inner Exception"));
+                        _threadException.AppendThreadException(new JYDriverException(Err, "Inner Exception"));
                         throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
                     }
 
@@ -2357,7 +2354,7 @@ namespace QUAROVIK
                     stopped = (Stopped == 1);
                     if (Err != 0)
                     {
-                        _threadException.AppendThreadException(new JYDriverException((int)Err, "Inner Exception"));
+                        _threadException.AppendThreadException(new JYDriverException(Err, "Inner Exception"));
                         throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
                     }
 
@@ -2368,7 +2365,7 @@ namespace QUAROVIK
                         Err = USB61902Import.UD_AI_AsyncClear(_devHandle.CardID, out AccessCnt);
                         if (Err != 0)
                         {
-                            _threadException.AppendThreadException(new JYDriverException((int)Err, "Inner Exception"));
+                            _threadException.AppendThreadException(new JYDriverException(Err, "Inner Exception"));
                             throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误。");
                         }
 
