@@ -269,7 +269,7 @@ namespace QUAROVIK
 
             // Both wait loops share this start time, so together they stop after about 10 s in
             // total, not 10 s each.
-            var sw = DateTime.Now;
+            var startTime = DateTime.Now;
             //等待一个脉冲有效周期
             while (true)
             {
@@ -277,7 +277,7 @@ namespace QUAROVIK
                 if (buf1 > 0)
                     break;
 
-                if ((DateTime.Now - sw).TotalMilliseconds > 10000)
+                if ((DateTime.Now - startTime).TotalMilliseconds > 10000)
                     break;
                 System.Threading.Thread.Sleep(1);
             }
@@ -289,7 +289,7 @@ namespace QUAROVIK
                 ReadCounter(ref buf2);
                 if (buf2 == buf1)
                     break;
-                if ((DateTime.Now - sw).TotalMilliseconds > 10000)
+                if ((DateTime.Now - startTime).TotalMilliseconds > 10000)
                     break;
             }
 
@@ -963,8 +963,8 @@ namespace QUAROVIK
                 throw new JYDriverException(JYDriverExceptionPublic.ErrorParam, "外部时钟时，只允许按照Tick配置脉冲参数");
             }
 
-            UInt16 ConfigFlags = 0;
-            UInt16 ConfigFlags2 = 0;
+            UInt16 configFlags = 0;
+            UInt16 configFlags2 = 0;
 
             //不变更参数时，占用并配置相应的硬件IO
             if (!changeParam)
@@ -1037,38 +1037,38 @@ namespace QUAROVIK
             }
 
             if (this.Clock.Source == COClockSource.Internal)
-                ConfigFlags |= 0;
+                configFlags |= 0;
             else
-                ConfigFlags |= 1;
+                configFlags |= 1;
 
             if (this.Gate.Source == COGateSource.Internal)
-                ConfigFlags |= 0;
+                configFlags |= 0;
             else
-                ConfigFlags |= 2;
+                configFlags |= 2;
 
             if (this.Gate.Polarity == COPolarity.HighActive)
-                ConfigFlags2 |= 0;
+                configFlags2 |= 0;
             else
-                ConfigFlags2 |= 2;
+                configFlags2 |= 2;
 
             if (this.Clock.Edge == COSignalEdge.Rising)
-                ConfigFlags2 |= 0;
+                configFlags2 |= 0;
             else
-                ConfigFlags2 |= 1;
+                configFlags2 |= 1;
 
             // The DIO layout for both parts is written on every call, even when only parameters
             // change.
             if (USB61902Import.UD_DIO_1902_Config(_devHandle.CardID, _devHandle.wPart1Cfg, _devHandle.wPart2Cfg) < 0)
                 throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
 
-            UInt32 _highPulseTick = 0;
-            UInt32 _lowPulseTick = 0;
-            UInt32 _initPulseDelayTick = 0;
-            UInt32 _highInitPulseTick = 0;
+            UInt32 highPulseTick = 0;
+            UInt32 lowPulseTick = 0;
+            UInt32 initPulseDelayTick = 0;
+            UInt32 highInitPulseTick = 0;
             // The initial delay is read as seconds and converted with the board clock. For
             // example, 0.001 s at 40,000,000 gives 40000 ticks. The Tick branch below overwrites
             // this value, because in that branch InitialDelay is already a tick count.
-            UInt32 _initDelayTick = (UInt32)(this.Pulse.InitialDelay * this._devHandle.BoardClkRate);
+            UInt32 initDelayTick = (UInt32)(this.Pulse.InitialDelay * this._devHandle.BoardClkRate);
 
             if (this.Pulse.Type == COPulseType.HighLowTime)
             {
@@ -1079,8 +1079,8 @@ namespace QUAROVIK
                     throw new JYDriverException(JYDriverExceptionPublic.ErrorParam, "CO输出脉冲高低电平时间应大于0。");
                 }
 
-                _lowPulseTick = (UInt32)(this.Pulse.Time.Low * this._devHandle.BoardClkRate);
-                _highPulseTick = (UInt32)(this.Pulse.Time.High * this._devHandle.BoardClkRate);
+                lowPulseTick = (UInt32)(this.Pulse.Time.Low * this._devHandle.BoardClkRate);
+                highPulseTick = (UInt32)(this.Pulse.Time.High * this._devHandle.BoardClkRate);
             }
             else if (this.Pulse.Type == COPulseType.HighLowTick)
             {
@@ -1090,11 +1090,11 @@ namespace QUAROVIK
                     throw new JYDriverException(JYDriverExceptionPublic.ErrorParam, "CO输出脉冲高低电平Tick数应大于0。");
                 }
 
-                _lowPulseTick = (UInt32)this.Pulse.Tick.Low;
-                _highPulseTick = (UInt32)this.Pulse.Tick.High;
+                lowPulseTick = (UInt32)this.Pulse.Tick.Low;
+                highPulseTick = (UInt32)this.Pulse.Tick.High;
                 // In tick mode InitialDelay is used as a raw tick count and is not scaled by the
                 // clock rate.
-                _initDelayTick = (UInt32)this.Pulse.InitialDelay;
+                initDelayTick = (UInt32)this.Pulse.InitialDelay;
             }
             else if (this.Pulse.Type == COPulseType.DutyCycleFrequency)
             {
@@ -1110,8 +1110,8 @@ namespace QUAROVIK
                 // with a board clock rate of 40,000,000, a duty cycle of 0.25 and 1000 Hz, the low
                 // part is 40e6 * 0.75 / 1000 = 30000 ticks and the high part is 10000 ticks. The
                 // cast to UInt32 truncates any fraction.
-                _lowPulseTick = (UInt32)(this._devHandle.BoardClkRate * (1 - this.Pulse.DutyCycleFrequency.DutyCycle) / this.Pulse.DutyCycleFrequency.Frequency);
-                _highPulseTick = (UInt32)(this._devHandle.BoardClkRate * this.Pulse.DutyCycleFrequency.DutyCycle / this.Pulse.DutyCycleFrequency.Frequency);
+                lowPulseTick = (UInt32)(this._devHandle.BoardClkRate * (1 - this.Pulse.DutyCycleFrequency.DutyCycle) / this.Pulse.DutyCycleFrequency.Frequency);
+                highPulseTick = (UInt32)(this._devHandle.BoardClkRate * this.Pulse.DutyCycleFrequency.DutyCycle / this.Pulse.DutyCycleFrequency.Frequency);
 
             }
 
@@ -1120,26 +1120,26 @@ namespace QUAROVIK
             {
                 // For the continuous modes, the first pulse uses the same low and high tick counts
                 // as every later pulse, so the output has the same period from the start.
-                _initPulseDelayTick = _lowPulseTick;
-                _highInitPulseTick = _highPulseTick;
+                initPulseDelayTick = lowPulseTick;
+                highInitPulseTick = highPulseTick;
             }
             else if (_applicationType == COMode.SingleGatedPulseGen || _applicationType == COMode.SingleTrigPulseGen || _applicationType == COMode.MultipleGatedPulseGen || _applicationType == COMode.RetrigSinglePulseGen)
             {
                 // For the single, gated and retriggerable modes, the first pulse waits for the
                 // initial delay in ticks instead of one low period.
-                _initPulseDelayTick = _initDelayTick;
-                _highInitPulseTick = _highPulseTick;
+                initPulseDelayTick = initDelayTick;
+                highInitPulseTick = highPulseTick;
             }
 
-            UInt32 _pulseCount = 0;
+            UInt32 pulseCount = 0;
             // A pulse count is passed only in the multiple gated mode. Every other mode passes 0.
             if (_applicationType == COMode.MultipleGatedPulseGen)
             {
-                _pulseCount = this.Pulse.Count;
+                pulseCount = this.Pulse.Count;
             }
 
             // The COMode enum value is passed directly to the card as the mode number.
-            if (USB61902Import.UD_GPTC_Setup_N(_devHandle.CardID, (UInt16)_channelID, (UInt16)_applicationType, ConfigFlags, ConfigFlags2, _initPulseDelayTick, _highInitPulseTick, _pulseCount) < 0)
+            if (USB61902Import.UD_GPTC_Setup_N(_devHandle.CardID, (UInt16)_channelID, (UInt16)_applicationType, configFlags, configFlags2, initPulseDelayTick, highInitPulseTick, pulseCount) < 0)
                 throw new JYDriverException(JYDriverExceptionPublic.fenveviaErr, "Inner Exception!");
 
             // After setup the direction control is always written as 0.
